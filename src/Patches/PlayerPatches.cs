@@ -22,6 +22,8 @@ namespace VikingShanties.Patches
             public static void Postfix(Player __instance)
             {
                 if (!ModConfig.Enabled.Value) return;
+                // Remote players whose ZDO says dancing are caught up; the local player is skipped.
+                ShantyNetworkSystem.CheckZDOState(__instance);
                 if (__instance != Player.m_localPlayer) return;
 
                 // After leaving a seat or a controller, the dance starts a few frames later so the
@@ -186,17 +188,9 @@ namespace VikingShanties.Patches
 
         private static void StopBoatDancing(Player player)
         {
-            // StopEmote goes through the patched method, whose Postfix also detaches and sends the
-            // stop. That Postfix then finds nothing attached, so the steps below do the detach and
-            // send.
+            // StopEmote goes through the patched method, whose Postfix detaches, sends the stop and
+            // removes the dancer, once.
             Traverse.Create(player).Method("StopEmote").GetValue();
-
-            Ship ship = BoatAttachSystem.GetAttachedShip(player);
-            BoatAttachSystem.DetachFromShip(player);
-            ShantyNetworkSystem.SendDanceStopped(player);
-
-            if (ship != null)
-                ShantyAudioSystem.Get(ship)?.RemoveDancer();
         }
 
         private static void StartFireSinging(Player player, EffectArea fire)

@@ -10,11 +10,6 @@ namespace VikingShanties.Systems
     public class ShantyAudioSystem : MonoBehaviour
     {
         private static readonly Dictionary<Ship, ShantyAudioSystem> shipAudioSystems = new Dictionary<Ship, ShantyAudioSystem>();
-        /// <summary>
-        /// Static across all ships, so each new performance on any ship moves on to the next track
-        /// in the rotation.
-        /// </summary>
-        private static int nextShantyIndex;
 
         private AudioSource audioSource;
         private int dancerCount;
@@ -92,14 +87,9 @@ namespace VikingShanties.Systems
                 return;
             }
 
-            // Honor a specific-song setting, otherwise rotate through the library
-            int idx = ModConfig.GetForcedSongIndex(shanties);
-            if (idx < 0)
-            {
-                idx = nextShantyIndex % shanties.Length;
-                // Advanced only when rotating, so a locked song leaves the rotation where it was.
-                nextShantyIndex++;
-            }
+            // The caller picked the index (a locked song or the next in the rotation), so every
+            // client plays the same track; it wraps to the track count.
+            int idx = shantyIndex % shanties.Length;
             audioSource.clip = shanties[idx];
 
             audioSource.volume = GetTargetVolume();

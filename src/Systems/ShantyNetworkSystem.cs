@@ -18,15 +18,15 @@ namespace VikingShanties.Systems
         private const string ZDO_DANCING = "VikingShanties_dancing";
         private const string ZDO_SHANTY_INDEX = "VikingShanties_shantyIdx";
 
-        private static bool registered;
+        private static ZRoutedRpc registered;
 
         public static void Register()
         {
-            // Register runs from ZNet.Awake, which can fire again in a new session; the flag keeps
-            // handlers from being registered twice.
-            if (registered) return;
-            // With no routed RPC instance yet, registration is skipped and the flag stays false,
-            // so a later call can still register.
+            // Register runs from ZNet.Awake, which makes a new ZRoutedRpc in each new session; the
+            // handlers are registered once on each instance.
+            if (registered == ZRoutedRpc.instance) return;
+            // With no routed RPC instance yet, registration is skipped, so a later call can still
+            // register.
             if (ZRoutedRpc.instance == null) return;
 
             // Argument types here must match the InvokeRoutedRPC calls exactly, or the handlers
@@ -36,7 +36,7 @@ namespace VikingShanties.Systems
             ZRoutedRpc.instance.Register<ZDOID, ZDOID, int>(RPC_FIRE_SING_START, RPC_OnFireSingStarted);
             ZRoutedRpc.instance.Register<ZDOID, ZDOID>(RPC_FIRE_SING_STOP, RPC_OnFireSingStopped);
             ZRoutedRpc.instance.Register<ZDOID, int, int>(RPC_SONG_CHANGE, RPC_OnSongChanged);
-            registered = true;
+            registered = ZRoutedRpc.instance;
         }
 
         /// <summary>
@@ -87,10 +87,10 @@ namespace VikingShanties.Systems
             Player player = playerObj.GetComponent<Player>();
             if (player == null) return;
 
-            // The local player already attached themselves before sending, so only remote players
-            // are attached here.
-            if (player != Player.m_localPlayer)
-                BoatAttachSystem.AttachToShip(player);
+            // The local player already attached themselves and started the music before sending,
+            // so their own echo is skipped, as the fire handlers do.
+            if (player == Player.m_localPlayer) return;
+            BoatAttachSystem.AttachToShip(player);
 
             // The ship is found after attaching; if the player is not over a ship, no music
             // starts.
@@ -108,7 +108,8 @@ namespace VikingShanties.Systems
             if (playerObj == null) return;
 
             Player player = playerObj.GetComponent<Player>();
-            if (player == null) return;
+            // The local player's stop already detached them and removed their dancer.
+            if (player == null || player == Player.m_localPlayer) return;
 
             // The attached ship is tried first because the player may have drifted off its deck;
             // the ship under the player is the fallback.
@@ -117,8 +118,7 @@ namespace VikingShanties.Systems
                 ship = BoatAttachSystem.FindShipUnderPlayer(player);
 
             // The ship is found before detaching, since detaching clears the attached ship.
-            if (player != Player.m_localPlayer)
-                BoatAttachSystem.DetachFromShip(player);
+            BoatAttachSystem.DetachFromShip(player);
 
             if (ship != null)
                 ShantyAudioSystem.Get(ship)?.RemoveDancer();
