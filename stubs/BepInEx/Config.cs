@@ -24,7 +24,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && other.Section == Section && other.Key == Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section, Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
@@ -84,14 +83,12 @@ namespace BepInEx.Configuration
             ConfigFile = file;
             Definition = definition;
             Description = description ?? new ConfigDescription("");
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
-        public T DefaultValue { get; }
 
         public T Value
         {

@@ -110,7 +110,6 @@ public class Player : Character
 
     private string m_emote;
     private IDoodadController m_doodadController;
-    private Vector3 m_moveDir;
     private float m_foodRegenTimer;
     private float m_eitr;
     /// <summary>Health the eaten food heals on each 10 s tick.</summary>
@@ -167,7 +166,6 @@ public class Player : Character
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
-        m_moveDir = movedir;
         if (m_emote != null && (movedir.sqrMagnitude > 0f || attack || block || jump || dodge))
             StopEmote();
     }

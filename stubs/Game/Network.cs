@@ -27,7 +27,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => (UserID, ID).GetHashCode();
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => $"{UserID}:{ID}";
 }
 
 /// <summary>A networked object's shared state: its id and named values.</summary>

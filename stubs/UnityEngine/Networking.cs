@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public class AsyncOperation
     {
-        public bool isDone => true;
     }
 }
 
@@ -116,7 +115,7 @@ namespace UnityEngine.Networking
             return all.ToArray();
         }
 
-        /// <summary>RIFF WAVE with integer PCM (8, 16, 24 or 32 bit) or 32-bit float samples.</summary>
+        /// <summary>RIFF WAVE with integer PCM (8, 16, 24 or 32 bit) or 32-bit float samples, plain or extensible.</summary>
         private static float[] DecodeWav(byte[] b, out int channels, out int rate)
         {
             if (b.Length < 12 || Encoding.ASCII.GetString(b, 0, 4) != "RIFF" || Encoding.ASCII.GetString(b, 8, 4) != "WAVE")
@@ -135,6 +134,8 @@ namespace UnityEngine.Networking
                     channels = BitConverter.ToInt16(b, body + 2);
                     rate = BitConverter.ToInt32(b, body + 4);
                     bits = BitConverter.ToInt16(b, body + 14);
+                    // WAVE_FORMAT_EXTENSIBLE names the real format in its sub-format's first two bytes.
+                    if (format == unchecked((short)0xFFFE) && size >= 26) format = BitConverter.ToInt16(b, body + 24);
                 }
                 else if (id == "data")
                 {

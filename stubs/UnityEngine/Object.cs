@@ -6,8 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 
 namespace UnityEngine
 {
@@ -130,8 +128,7 @@ namespace UnityEngine
 
     public sealed class Coroutine
     {
-        internal readonly Stack<IEnumerator> routines = new Stack<IEnumerator>();
-        internal object waitingOn;
+        internal IEnumerator routine;
     }
 
     public class MonoBehaviour : Behaviour
@@ -141,8 +138,7 @@ namespace UnityEngine
         /// <summary>Runs the routine at once up to its first yield, as Unity does.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var co = new Coroutine();
-            co.routines.Push(routine);
+            var co = new Coroutine { routine = routine };
             coroutines.Add(co);
             Resume(co);
             return co;
@@ -150,21 +146,10 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine) => coroutines.Remove(routine);
 
-        /// <summary>Moves a coroutine to its next yield; `yield return null` or an operation waits a frame.</summary>
+        /// <summary>Moves a coroutine on to its next yield: `yield return null` or an operation waits a frame.</summary>
         internal void Resume(Coroutine co)
         {
-            while (co.routines.Count > 0 && coroutines.Contains(co))
-            {
-                var top = co.routines.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-                if (!more) { co.routines.Pop(); continue; }
-                if (top.Current is IEnumerator nested) { co.routines.Push(nested); continue; }
-                co.waitingOn = top.Current;
-                return;
-            }
-            coroutines.Remove(co);
+            if (coroutines.Contains(co) && !co.routine.MoveNext()) coroutines.Remove(co);
         }
     }
 
@@ -175,11 +160,7 @@ namespace UnityEngine
         private Vector3 localPosition;
         private Quaternion localRotation = Quaternion.identity;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value);
-        }
+        public Transform parent => parentTransform;
 
         /// <summary>Keeps the world position and rotation, as Unity's SetParent does by default.</summary>
         public void SetParent(Transform newParent)
