@@ -58,7 +58,9 @@ public sealed class Host : IDisposable
     /// <summary>A campfire: a networked object with its fire area on a child.</summary>
     public static EffectArea Fire(string name, Vector3 position)
     {
-        var fire = Networked<ZNetView>(name, position).gameObject;
+        var fire = new GameObject(name);
+        fire.transform.position = position;
+        fire.AddComponent<ZNetView>();
         var area = new GameObject("FireArea");
         area.transform.SetParent(fire.transform);
         area.transform.position = position;
