@@ -42,6 +42,7 @@ static class Program
         System.Console.WriteLine($"Crew mate's dance received: pinned={VikingShanties.Systems.BoatAttachSystem.IsAttached(mate)}, "
             + $"ship music playing={ship.GetComponent<AudioSource>()?.isPlaying}");
         Object.Destroy(loader);
+        Engine.Step();
     }
 
     static void JoinWorld()

@@ -49,11 +49,10 @@ namespace VikingShanties
                 new AcceptableValueList<string>("Cycle", "Dance", "Headbang")
             ));
 
-            // Bound here with "Cycle" as the only choice, because track names are not known until
-            // audio loading finishes; UpdateSongChoices rebinds it later.
+            // Bound here with no list of choices, because track names are not known until audio
+            // loading finishes; UpdateSongChoices rebinds it later and keeps the saved song if loaded.
             SongMode = config.Bind("Audio", "SongMode", "Cycle", new ConfigDescription(
-                "Which shanty to play. 'Cycle' rotates through all tracks. Other options lock to a specific song.",
-                new AcceptableValueList<string>("Cycle")
+                "Which shanty to play. 'Cycle' rotates through all tracks. Other options lock to a specific song."
             ));
             ShantyVolume = config.Bind("Audio", "ShantyVolume", 0.4f, new ConfigDescription("Base volume of shanty playback",
                 new AcceptableValueRange<float>(0f, 1f)));
@@ -105,7 +104,7 @@ namespace VikingShanties
         /// </summary>
         public static void UpdateSongChoices(AudioClip[] shanties)
         {
-            // With no tracks the dropdown keeps its "Cycle"-only definition.
+            // With no tracks the entry keeps its first definition.
             if (shanties == null || shanties.Length == 0) return;
 
             // Slot 0 is reserved for "Cycle", so track i appears at choices[i + 1]; two tracks

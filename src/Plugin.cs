@@ -116,8 +116,8 @@ namespace VikingShanties
             // If every file fails, the generated tone still ensures Shanties is never empty once
             // AudioReady is true.
             Shanties = clips.Count > 0 ? clips.ToArray() : new[] { CreateTestTone() };
-            // The song list is rebuilt only on this path; the generated-tone early return keeps
-            // SongMode at "Cycle" alone.
+            // The song list is rebuilt only on this path; the generated-tone early return leaves
+            // SongMode as Init bound it.
             ModConfig.UpdateSongChoices(Shanties);
             AudioReady = true;
             Log.LogInfo($"{Shanties.Length} shanties ready");

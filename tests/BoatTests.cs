@@ -103,7 +103,8 @@ public class BoatTests
         Assert.False(BoatAttachSystem.IsAttached(host.Player));
         Assert.Equal(0, ShantyAudioSystem.Get(host.Ship).DancerCount);
 
-        Host.PressH();
+        Host.PressH();   // in the frame that destroys the first pin
+        Assert.True(BoatAttachSystem.IsAttached(host.Player));
         host.Player.SetHealth(0f);
         Assert.False(BoatAttachSystem.IsAttached(host.Player));
         Assert.Equal(0, ShantyAudioSystem.Get(host.Ship).DancerCount);
@@ -114,6 +115,7 @@ public class BoatTests
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, "VikingShanties_DanceStart", mate.GetZDOID(), 0);
         Assert.True(BoatAttachSystem.IsAttached(mate));
         Object.Destroy(host.Ship.gameObject);
+        Engine.Step();
         Assert.False(BoatAttachSystem.IsAttached(mate));
     }
 

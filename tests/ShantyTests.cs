@@ -11,13 +11,12 @@ public class ShantyTests
     {
         Host.WriteWav("Drunken Sailor.wav", 1.5f);
         Host.WriteWav("Wellerman.wav", 0.5f, 22050);
-        using var host = new Host();
+        using var host = new Host("[Audio]\nSongMode = Wellerman\n");   // saved in an earlier game
 
         Assert.Equal(new[] { ("Drunken Sailor", 1.5f), ("Wellerman", 0.5f) },
             Plugin.Shanties.Select(c => (c.name, c.length)).OrderBy(t => t.name));
         Assert.Contains("2 shanties ready", host.Log.ToString());
 
-        ModConfig.SongMode.Value = "Wellerman";
         Assert.Equal("Wellerman", ModConfig.SongMode.Value);
         Host.PressH();
         Assert.Equal("Wellerman", host.Ship.GetComponent<AudioSource>().clip.name);

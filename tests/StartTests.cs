@@ -21,6 +21,7 @@ public class StartTests
         Assert.Contains(Plugin.PluginGuid, Harmony.GetPatchInfo(update).Owners);
 
         Object.Destroy(host.Loader);
+        Engine.Step();
         Assert.DoesNotContain(Plugin.PluginGuid, Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners));
     }
 }

@@ -156,8 +156,9 @@ namespace VikingShanties.Systems
 
         private void OnDestroy()
         {
+            // Only this component's own entry goes; a player attached again since has a new one.
             var player = GetComponent<Player>();
-            if (player != null)
+            if (player != null && attachedPlayers.TryGetValue(player, out var comp) && comp == this)
             {
                 attachedPlayers.Remove(player);
             }

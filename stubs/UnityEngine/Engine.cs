@@ -12,6 +12,8 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static readonly List<GameObject> gameObjects = new List<GameObject>();
+        /// <summary>Objects handed to Destroy, destroyed at the end of the frame.</summary>
+        internal static readonly List<Object> doomed = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Calls a Unity message such as Awake or Update on a behaviour, if its class has one.</summary>
@@ -28,7 +30,10 @@ namespace UnityEngine
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
         }
 
-        /// <summary>One frame: Time advances, then Update, coroutines and LateUpdate run on live behaviours.</summary>
+        /// <summary>
+        /// One frame: Time advances, then Update, coroutines and LateUpdate run on live behaviours,
+        /// and what was handed to Destroy is destroyed.
+        /// </summary>
         public static void Step(float deltaTime = 0.02f)
         {
             Time.deltaTime = deltaTime;
@@ -41,6 +46,12 @@ namespace UnityEngine
             foreach (var mb in behaviours.ToList())
                 if (!mb.destroyed) Send(mb, "LateUpdate");
             Input.down.Clear();
+            DestroyDoomed();
+        }
+
+        private static void DestroyDoomed()
+        {
+            for (; doomed.Count > 0; doomed.RemoveAt(0)) Object.DestroyNow(doomed[0]);
         }
 
         /// <summary>Steps frames until the given time has passed.</summary>
@@ -54,6 +65,7 @@ namespace UnityEngine
         {
             foreach (var go in gameObjects.ToList())
                 if (go.transform.parent == null) Object.Destroy(go);
+            DestroyDoomed();
             Input.held.Clear();
             Input.down.Clear();
         }

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's object model (UnityEngine.Object, GameObject, Component,
 // MonoBehaviour, Transform, Rigidbody): a plain C# version with no renderer or physics, enough for the
-// plug-in's code to run. AddComponent calls Awake, Destroy calls OnDestroy at once, and a destroyed
-// object then equals null, as Unity's overloaded == does.
+// plug-in's code to run. AddComponent calls Awake; Destroy takes effect at the end of the frame, as
+// Unity's does, when OnDestroy runs and the object then equals null, as Unity's overloaded == does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,10 +30,15 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
+            if (!(obj is null) && !Engine.doomed.Contains(obj)) Engine.doomed.Add(obj);
+        }
+
+        internal static void DestroyNow(Object obj)
+        {
             if (obj is null || obj.destroyed) return;
             if (obj is GameObject go)
             {
-                foreach (var child in go.transform.children.ToList()) Destroy(child.gameObject);
+                foreach (var child in go.transform.children.ToList()) DestroyNow(child.gameObject);
                 // Every component's OnDestroy runs while its siblings can still be found.
                 foreach (var comp in go.components.ToList()) Teardown(comp);
                 foreach (var comp in go.components) comp.destroyed = true;
