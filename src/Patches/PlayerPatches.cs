@@ -66,7 +66,7 @@ namespace VikingShanties.Patches
                 Ship ship = BoatAttachSystem.GetAttachedShip(player);
                 if (ship == null) return;
                 ShantyNetworkSystem.SendSongChanged(ship, shantyIdx);
-                ((Character)player).Message(MessageHud.MessageType.Center,
+                player.Message(MessageHud.MessageType.Center,
                     $"Now playing: {shanties[shantyIdx % shanties.Length].name}");
                 return;
             }
@@ -76,7 +76,7 @@ namespace VikingShanties.Patches
                 EffectArea fire = CampfireAudioSystem.GetPlayerFire(player);
                 if (fire == null) return;
                 ShantyNetworkSystem.SendSongChanged(fire, shantyIdx);
-                ((Character)player).Message(MessageHud.MessageType.Center,
+                player.Message(MessageHud.MessageType.Center,
                     $"Now playing: {shanties[shantyIdx % shanties.Length].name}");
                 return;
             }
@@ -108,16 +108,16 @@ namespace VikingShanties.Patches
                 // such as steering, blocks the dance.
                 if (controller != null && !(controller is Ship))
                 {
-                    ((Character)player).Message(MessageHud.MessageType.Center,
+                    player.Message(MessageHud.MessageType.Center,
                         "Can't dance while steering!");
                     return;
                 }
 
-                bool attached = ((Character)player).IsAttached();
+                bool attached = player.IsAttached();
                 if (attached || controller != null)
                 {
                     if (attached)
-                        ((Character)player).AttachStop();
+                        player.AttachStop();
                     if (controller != null)
                         player.StopDoodadControl();
                     lastDanceTime = Time.time;
@@ -166,8 +166,8 @@ namespace VikingShanties.Patches
         {
             lastDanceTime = Time.time;
 
-            if (((Character)player).IsAttached())
-                ((Character)player).AttachStop();
+            if (player.IsAttached())
+                player.AttachStop();
 
             string emote = PickEmote();
             // If the emote is refused, no state is set up and nothing is sent.
@@ -197,8 +197,8 @@ namespace VikingShanties.Patches
         {
             lastDanceTime = Time.time;
 
-            if (((Character)player).IsAttached())
-                ((Character)player).AttachStop();
+            if (player.IsAttached())
+                player.AttachStop();
 
             string emote = PickEmote();
             if (!player.StartEmote(emote, false))

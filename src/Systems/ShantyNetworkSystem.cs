@@ -49,7 +49,7 @@ namespace VikingShanties.Systems
         {
             if (ZRoutedRpc.instance == null) return;
 
-            ZDOID id = ((Character)player).GetZDOID();
+            ZDOID id = player.GetZDOID();
             ZDO zdo = GetNView(player)?.GetZDO();
             if (zdo != null)
             {
@@ -68,7 +68,7 @@ namespace VikingShanties.Systems
         {
             if (ZRoutedRpc.instance == null) return;
 
-            ZDOID id = ((Character)player).GetZDOID();
+            ZDOID id = player.GetZDOID();
             ZDO zdo = GetNView(player)?.GetZDO();
             if (zdo != null)
                 zdo.Set(ZDO_DANCING, false);
@@ -153,7 +153,7 @@ namespace VikingShanties.Systems
             if (fireZdoid == ZDOID.None) return;
 
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, RPC_FIRE_SING_START,
-                ((Character)player).GetZDOID(), fireZdoid, shantyIndex);
+                player.GetZDOID(), fireZdoid, shantyIndex);
         }
 
         public static void SendFireSingStopped(Player player)
@@ -167,7 +167,7 @@ namespace VikingShanties.Systems
             if (fireZdoid == ZDOID.None) return;
 
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, RPC_FIRE_SING_STOP,
-                ((Character)player).GetZDOID(), fireZdoid);
+                player.GetZDOID(), fireZdoid);
         }
 
         private static void RPC_OnFireSingStarted(long sender, ZDOID playerZdoid, ZDOID fireZdoid, int shantyIndex)
