@@ -1,4 +1,3 @@
-using System.Linq.Expressions;
 using HarmonyLib;
 using VikingShanties.Systems;
 
@@ -29,9 +28,9 @@ namespace VikingShanties.Patches
                 if (__instance != Player.m_localPlayer) return;
                 if (!CampfireAudioSystem.IsSingingAtFire(__instance)) return;
 
-                SEMan semanAdapter = __instance.GetSEMan();
-                if (semanAdapter == null) return;
-                StatusEffect resting = semanAdapter.GetStatusEffect(SEMan.s_statusEffectResting);
+                SEMan seman = __instance.GetSEMan();
+                if (seman == null) return;
+                StatusEffect resting = seman.GetStatusEffect(SEMan.s_statusEffectResting);
                 if (resting == null) return;
 
                 ref float time = ref TimeRef(resting);
