@@ -17,7 +17,7 @@ namespace VikingShanties
         public const string PluginVersion = "1.0.13";
 
         public static Plugin Instance { get; private set; }
-        public BepInEx.Logging.ManualLogSource Log => base.Logger;
+        public BepInEx.Logging.ManualLogSource Log => Logger;
         public static AudioClip[] Shanties { get; private set; }
         public static bool AudioReady { get; private set; }
 

@@ -55,7 +55,7 @@ namespace VikingShanties.Systems
             {
                 // The ZDO keeps dance state after the one-off RPC, so CheckZDOState can restore it
                 // for players who load in late.
-                zdo.Set(ZDO_DANCING, value: true);
+                zdo.Set(ZDO_DANCING, true);
                 zdo.Set(ZDO_SHANTY_INDEX, shantyIndex);
             }
 
