@@ -105,7 +105,7 @@ namespace VikingShanties.Systems
                 return;
             }
 
-            // Unlike AddDancer this ignores the locked-song setting and uses the given index,
+            // Unlike AddDancer this switches the track even while one is playing; the index is
             // wrapped to the track count.
             int idx = shantyIndex % shanties.Length;
             audioSource.clip = shanties[idx];
