@@ -28,10 +28,8 @@ namespace UnityEngine
 
         public override int GetHashCode() => base.GetHashCode();
 
-        public static void Destroy(Object obj)
-        {
-            if (!(obj is null) && !Engine.doomed.Contains(obj)) Engine.doomed.Add(obj);
-        }
+        /// <summary>DestroyNow skips null and what is already destroyed, so a second Destroy changes nothing.</summary>
+        public static void Destroy(Object obj) => Engine.doomed.Add(obj);
 
         internal static void DestroyNow(Object obj)
         {
